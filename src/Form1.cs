@@ -925,8 +925,9 @@ namespace Guide_Test
                 Tx_Buffer[1] = guideValues[AZindex];
                 Tx_Buffer[2] = guideValues[ELindex];
                 Tx_Buffer[3] = 0x6B;
+                RX_Index = 0;       // clear the receive index
+                Response = RespEnum.Rates;
                 serialPort1.Write(Tx_Buffer,0,4);
-                Response = RespEnum.Rates; 
                 busTimer.Enabled = true;
             }
         }
@@ -940,8 +941,9 @@ namespace Guide_Test
                 Tx_Buffer[1] = guideValues[AZindex];
                 Tx_Buffer[2] = guideValues[ELindex];
                 Tx_Buffer[3] = 0x6B;
+                RX_Index = 0;       // clear the receive index
+                Response = RespEnum.Rates;
                 serialPort1.Write(Tx_Buffer, 0, 4);
-                Response = RespEnum.Rates; 
                 busTimer.Enabled = true;
             }
         }
@@ -955,8 +957,9 @@ namespace Guide_Test
                 Tx_Buffer[1] = guideValues[AZindex];
                 Tx_Buffer[2] = guideValues[ELindex];
                 Tx_Buffer[3] = 0x6B;
+                RX_Index = 0;       // clear the receive index
+                Response = RespEnum.Rates;
                 serialPort1.Write(Tx_Buffer, 0, 4);
-                Response = RespEnum.Rates; 
                 busTimer.Enabled = true;
             }
         }
