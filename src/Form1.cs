@@ -1088,9 +1088,21 @@ namespace Guide_Test
 
         void serialPort1_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
+            // The port raises this on a worker thread. The reply is handled on the UI thread, which
+            // owns the controls, both timers and the task list, so the next task started from here
+            // runs there too. BeginInvoke does not wait, so a Close on the UI thread is not blocked.
+            if (InvokeRequired)
+            {
+                BeginInvoke(new SerialDataReceivedEventHandler(serialPort1_DataReceived), new object[] { sender, e });
+                return;
+            }
+
+            // A Disconnect handled first has closed the port, and the reply is dropped.
+            if (!serialPort1.IsOpen)
+                return;
+
             // Appends to whatever was already received, so a reply split over several events is
-            // collected. Each awaiting task clears RX_Index before its write for this reason. This
-            // runs on a worker thread, so the next task started from here runs there too.
+            // collected. Each awaiting task clears RX_Index before its write for this reason.
             RX_Index+=serialPort1.Read(Rx_Buffer,RX_Index,serialPort1.BytesToRead); 
 
             switch (Response)
@@ -1298,6 +1310,11 @@ namespace Guide_Test
         {
             serialPort1.Close();
 
+            // Stops the slew poll and the reply timeout, which would otherwise go on against the
+            // closed port.
+            statusTimer.Enabled = false;
+            busTimer.Enabled = false;
+
             // Clearing the queue and Response keeps a later Fire from resuming old steps.
             TaskList.Clear();
             Response = RespEnum.None;
@@ -1372,8 +1389,7 @@ namespace Guide_Test
 
         public void rate_update(byte azVal, byte elVal)
         {
-            // Called from the serial receive thread, so label updates are marshalled to the UI
-            // thread.
+            // Label updates made from another thread are marshalled to the UI thread.
             if (lblAZrate.InvokeRequired || lblELrate.InvokeRequired)
             {
                 // Getting the control that's on a different thread, and calling ITS Invoke() method.

@@ -18,13 +18,21 @@ namespace Guide_Test.Tests
 
         public readonly Thread UiThread;
         public readonly Form1 Form;
+        public Exception Failure;
 
         public Pad()
         {
-            UiThread = new Thread(() => typeof(Form1).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null));
+            // As a debugger run does, a control touched from another thread throws; what escapes
+            // the window's message loop ends it, and is kept to fail the test.
+            Control.CheckForIllegalCrossThreadCalls = true;
+            UiThread = new Thread(() =>
+            {
+                try { typeof(Form1).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null); }
+                catch (TargetInvocationException x) { Failure = x.InnerException; }
+            });
             UiThread.SetApartmentState(ApartmentState.STA);
             UiThread.Start();
-            Until(() => Application.OpenForms.OfType<Form1>().Any(f => f.Visible));
+            Until(() => Application.OpenForms.OfType<Form1>().Any(f => f.Visible && f.InvokeRequired));
             Form = Application.OpenForms.OfType<Form1>().First();
             Until(() => Text("tbVersion") == " Not Connected");
         }
@@ -127,9 +135,10 @@ namespace Guide_Test.Tests
 
         public void Dispose()
         {
-            if (UiThread.IsAlive)
+            if (UiThread.IsAlive && Failure == null)
                 Exit();
             Assert.True(UiThread.Join(5000), "Main still runs");
+            Assert.Null(Failure);
         }
     }
 }

@@ -60,10 +60,19 @@ namespace Guide_Test.Tests
         {
             using (Pad pad = new Pad())
             {
-                pad.Connect();
+                pad.ConnectAndTrack();
+                pad.Click("button1");
+                pad.UntilText("tbStatus", " Slew in Progress.");
                 pad.Click("btnDisconnect");
                 Assert.Equal(" Not Connected", pad.Text("tbVersion"));
                 Assert.True(pad.Call(() => pad.Field<Button>("btnConnect").Enabled));
+
+                // Neither the slew poll nor the timeout of a reply still awaited goes on after it.
+                Thread.Sleep(700);
+                Assert.Null(pad.Failure);
+                pad.Call(() => { pad.Field<Button>("btnConnect").PerformClick(); pad.Field<Button>("btnDisconnect").PerformClick(); return 0; });
+                Thread.Sleep(1200);
+                Assert.Equal(" Not Connected", pad.Text("tbVersion"));
                 Assert.StartsWith("You must connect", pad.Refused("btnStandby"));
             }
         }
