@@ -41,14 +41,14 @@ namespace Guide_Test
         private Button btnStandby;
         private Button btnGuide;
         private Button btnUtilTrack;
-        private Button button1;
+        private Button btnGoTo;
         private Label lblUtil;
         private Label lblGuide;
         private Label lblTrack;
         private Label lblELrate;
         private Label lblAZrate;
         private Label lblElGuideRate;
-        private Label label4;
+        private Label lblAzGuideRate;
         private Label label2;
         private Label label1;
 
@@ -130,7 +130,7 @@ namespace Guide_Test
             this.btnStandby = new System.Windows.Forms.Button();
             this.btnGuide = new System.Windows.Forms.Button();
             this.btnUtilTrack = new System.Windows.Forms.Button();
-            this.button1 = new System.Windows.Forms.Button();
+            this.btnGoTo = new System.Windows.Forms.Button();
             this.lblUtil = new System.Windows.Forms.Label();
             this.lblGuide = new System.Windows.Forms.Label();
             this.lblTrack = new System.Windows.Forms.Label();
@@ -156,7 +156,7 @@ namespace Guide_Test
             this.tbVersion = new System.Windows.Forms.TextBox();
             this.btnDisconnect = new System.Windows.Forms.Button();
             this.lblElGuideRate = new System.Windows.Forms.Label();
-            this.label4 = new System.Windows.Forms.Label();
+            this.lblAzGuideRate = new System.Windows.Forms.Label();
             this.btnELfaster = new System.Windows.Forms.Button();
             this.btnELslower = new System.Windows.Forms.Button();
             this.btnAZfaster = new System.Windows.Forms.Button();
@@ -231,7 +231,7 @@ namespace Guide_Test
             this.groupBox2.Controls.Add(this.btnStandby);
             this.groupBox2.Controls.Add(this.btnGuide);
             this.groupBox2.Controls.Add(this.btnUtilTrack);
-            this.groupBox2.Controls.Add(this.button1);
+            this.groupBox2.Controls.Add(this.btnGoTo);
             this.groupBox2.Controls.Add(this.lblUtil);
             this.groupBox2.Controls.Add(this.lblGuide);
             this.groupBox2.Controls.Add(this.lblTrack);
@@ -283,17 +283,17 @@ namespace Guide_Test
             this.btnUtilTrack.UseVisualStyleBackColor = false;
             this.btnUtilTrack.Click += new System.EventHandler(this.UtilTrack_Click);
             // 
-            // button1
+            // btnGoTo
             // 
-            this.button1.BackColor = System.Drawing.Color.Silver;
-            this.button1.Font = new System.Drawing.Font("Tahoma", 12F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
-            this.button1.Location = new System.Drawing.Point(75, 312);
-            this.button1.Name = "button1";
-            this.button1.Size = new System.Drawing.Size(75, 60);
-            this.button1.TabIndex = 28;
-            this.button1.Text = "GOTO";
-            this.button1.UseVisualStyleBackColor = false;
-            this.button1.Click += new System.EventHandler(this.GoTo_Click);
+            this.btnGoTo.BackColor = System.Drawing.Color.Silver;
+            this.btnGoTo.Font = new System.Drawing.Font("Tahoma", 12F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.btnGoTo.Location = new System.Drawing.Point(75, 312);
+            this.btnGoTo.Name = "btnGoTo";
+            this.btnGoTo.Size = new System.Drawing.Size(75, 60);
+            this.btnGoTo.TabIndex = 28;
+            this.btnGoTo.Text = "GOTO";
+            this.btnGoTo.UseVisualStyleBackColor = false;
+            this.btnGoTo.Click += new System.EventHandler(this.GoTo_Click);
             // 
             // lblUtil
             // 
@@ -544,15 +544,15 @@ namespace Guide_Test
             this.lblElGuideRate.TabIndex = 26;
             this.lblElGuideRate.Text = "Elevation Guide Rate";
             // 
-            // label4
+            // lblAzGuideRate
             // 
-            this.label4.AutoSize = true;
-            this.label4.Font = new System.Drawing.Font("Verdana", 12F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
-            this.label4.Location = new System.Drawing.Point(423, 26);
-            this.label4.Name = "label4";
-            this.label4.Size = new System.Drawing.Size(181, 18);
-            this.label4.TabIndex = 27;
-            this.label4.Text = "Azimuth Guide Rate";
+            this.lblAzGuideRate.AutoSize = true;
+            this.lblAzGuideRate.Font = new System.Drawing.Font("Verdana", 12F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.lblAzGuideRate.Location = new System.Drawing.Point(423, 26);
+            this.lblAzGuideRate.Name = "lblAzGuideRate";
+            this.lblAzGuideRate.Size = new System.Drawing.Size(181, 18);
+            this.lblAzGuideRate.TabIndex = 27;
+            this.lblAzGuideRate.Text = "Azimuth Guide Rate";
             // 
             // btnELfaster
             // 
@@ -628,7 +628,7 @@ namespace Guide_Test
             this.groupBox6.Controls.Add(this.lblAZrate);
             this.groupBox6.Controls.Add(this.lblElGuideRate);
             this.groupBox6.Controls.Add(this.lblELrate);
-            this.groupBox6.Controls.Add(this.label4);
+            this.groupBox6.Controls.Add(this.lblAzGuideRate);
             this.groupBox6.Controls.Add(this.btnAZslower);
             this.groupBox6.Controls.Add(this.btnELfaster);
             this.groupBox6.Controls.Add(this.btnELslower);

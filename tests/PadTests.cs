@@ -61,7 +61,7 @@ namespace Guide_Test.Tests
             using (Pad pad = new Pad())
             {
                 pad.ConnectAndTrack();
-                pad.Click("button1");
+                pad.Click("btnGoTo");
                 pad.UntilText("tbStatus", " Slew in Progress.");
                 pad.Click("btnDisconnect");
                 Assert.Equal(" Not Connected", pad.Text("tbVersion"));
@@ -103,7 +103,7 @@ namespace Guide_Test.Tests
                 pad.Call(() => pad.Field<CheckBox>("cbUseTarget").Checked = true);
                 pad.Set("tbRA", "5.5");
                 pad.Set("tbDec", "-7.25");
-                pad.Click("button1");
+                pad.Click("btnGoTo");
                 pad.UntilText("tbStatus", " Slew in Progress.");
                 pad.UntilText("tbStatus", " Tracking Mode");
                 pad.Click("btnPosition");
@@ -183,12 +183,12 @@ namespace Guide_Test.Tests
                 pad.Call(() => pad.Field<CheckBox>("cbUseTarget").Checked = true);
                 pad.Set("tbRA", "24");
                 pad.Set("tbDec", "10");
-                Assert.Equal("RA out of range.", pad.Refused("button1"));
+                Assert.Equal("RA out of range.", pad.Refused("btnGoTo"));
                 pad.Set("tbRA", "5");
                 pad.Set("tbDec", "-90");
-                Assert.Equal("Declination out of range.", pad.Refused("button1"));
+                Assert.Equal("Declination out of range.", pad.Refused("btnGoTo"));
                 pad.Set("tbDec", "1O");
-                Assert.Equal("RA or Dec incorrectly formatted.", pad.Refused("button1"));
+                Assert.Equal("RA or Dec incorrectly formatted.", pad.Refused("btnGoTo"));
                 Thread.Sleep(500);
                 Assert.Equal(" Tracking Mode", pad.Text("tbStatus"));
             }
@@ -200,7 +200,7 @@ namespace Guide_Test.Tests
             using (Pad pad = new Pad())
             {
                 pad.ConnectAndTrack();
-                pad.Click("button1");
+                pad.Click("btnGoTo");
                 pad.UntilText("tbStatus", " Slew in Progress.");
                 Assert.Equal("Cannot Read Position While Slewing", pad.Refused("btnPosition"));
             }
