@@ -779,11 +779,11 @@ namespace Guide_Test
 
                     // Always 18 characters: "L99 ", a 6-digit RA field, a space, a sign and a
                     // 6-digit Dec field. RA 5.5 and Dec -7.25 give "L99 05.500 -07.250".
-                    // uploadCoodrs writes exactly 18 bytes of it.
+                    // uploadCoords writes exactly 18 bytes of it.
                     L99string = "L99 " + raString + " " + dString;
 
                     TaskList.Add(aquireBus);
-                    TaskList.Add(uploadCoodrs);
+                    TaskList.Add(uploadCoords);
                     TaskList.Add(com_GoTo);
 
                     taskEvent.Fire();
@@ -1038,7 +1038,7 @@ namespace Guide_Test
             busTimer.Enabled = true;
         }
 
-        private void uploadCoodrs()
+        private void uploadCoords()
         {
        
             RX_Index = 0;
