@@ -1335,7 +1335,7 @@ namespace Guide_Test
             serialPort1.DataBits = 8;                                       // 8 databits
             serialPort1.StopBits = System.IO.Ports.StopBits.Two;            // 2 stop bits
             // Whatever text is selected, including the title entry, is used as the port name.
-            serialPort1.PortName = System.Convert.ToString(comboBox1.Text); // selected com port
+            serialPort1.PortName = comboBox1.Text;                          // selected com port
 
             // Overrides the 2000 ms set in InitializeComponent.
             serialPort1.ReadTimeout = 200;
@@ -1404,7 +1404,7 @@ namespace Guide_Test
             // Maps the reported rates back to table indices, so the Faster and Slower buttons step
             // from the mount's own values. A rate not in guideValues leaves its index unchanged.
             // When marshalled, this loop runs on both threads with the same result.
-            for (int i=0; i<12; i++)
+            for (int i=0; i<guideValues.Length; i++)
             {
                 if (azVal == guideValues[i])
                     AZindex = i;
@@ -1490,8 +1490,7 @@ namespace Guide_Test
                 // a reply returns.
                 if (fired != null)
                 {
-                    TaskEventArgs args = new TaskEventArgs(true);
-                    fired(this, args);
+                    fired(this, new TaskEventArgs(true));
                 }
             }
         }
